@@ -1,0 +1,75 @@
+using System.Diagnostics;
+using System.Threading;
+using System.Runtime.ExceptionServices;
+using System.Runtime.InteropServices;
+
+namespace SSOAuth
+{
+	/// <summary>
+	/// Singleton EventLog Wrapper.  Basically the wrapper allows to use 
+	/// common method calls.  
+	/// </summary>
+	public class SSOAuthEventLog : System.Diagnostics.EventLog
+	{
+		private static SSOAuthEventLog instance;
+		private static Mutex mutexClass = new Mutex();
+
+        [HandleProcessCorruptedStateExceptions]
+        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        {
+			if (disposing)
+			{
+				try
+				{
+					if (mutexClass != null)
+					{
+						mutexClass.Dispose();
+					}
+				}
+				finally
+				{
+					base.Dispose(true);
+				}
+			}
+			else
+			{
+				base.Dispose(false);
+			}
+        }
+
+		public void WriteEntry(string message)
+		{
+			EventLog.WriteEntry(SSOAuthWinService.m_appName, message);
+		}
+
+		
+		public static SSOAuthEventLog GetInstance()
+		{			
+			if (instance == null)
+			{
+                mutexClass.WaitOne();
+                if (instance == null)
+				{
+					instance = new SSOAuthEventLog();
+					instance.Initialize();
+				}
+                mutexClass.ReleaseMutex();
+			}
+			
+			return instance;
+		}
+
+		private SSOAuthEventLog() 
+		{			
+		}
+		
+		private void Initialize()
+		{
+			instance.BeginInit();
+			//	 Assign the log and source of this EventLog instance.     			
+			instance.Log = "Application";	
+			instance.Source = SSOAuthWinService.m_appName; 										
+			instance.EndInit();
+		}		
+	}
+}

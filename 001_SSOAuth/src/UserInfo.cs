@@ -1,0 +1,118 @@
+using System;
+using System.Security.Principal;
+using System.Runtime.InteropServices;
+
+namespace SSOAuth
+{
+	public class UserInfo : IDisposable
+	{		 
+		// public implementation of Dispose pattern.
+		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+		{
+			if (disposing)
+			{
+				vCleanup();
+			}
+		}
+		
+		public void Dispose()
+		{			
+			Dispose(true);
+			GC.SuppressFinalize(this);
+		}
+		
+		private void vCleanup()
+		{
+			ValueType obj = m_DateTimeStamp;
+			if (obj != null)
+			{
+				if ((IDisposable) obj as IDisposable != null)
+				{
+					((IDisposable)obj).Dispose();
+				}
+			}			
+		}
+		
+		private string EncodeXML(string xml)
+		{
+			return (xml.Replace(@"&", @"&amp;").
+				Replace(@"<", @"&lt;").
+				Replace(@">", @"&gt;").
+				Replace("\"", @"&quot;").
+				Replace(@"'", @"&apos;"));
+		}
+
+		/// <summary> 
+		/// GROUP property
+		/// </summary>	
+		public string Group()
+		{ return (m_Group); }
+
+		public void Group(string group)
+		{ m_Group = string.Copy(group); }
+
+		/// <summary> 
+		/// FULLNAME property
+		/// </summary>	
+		public string FullName()
+		{ return (m_FullName); }
+
+		public void FullName(string fullName)
+		{ m_FullName = string.Copy(fullName); }
+		
+		/// <summary> 
+		/// MEMBERGROUPS property
+		/// </summary>	
+		public string MemberGroupList()
+		{ return (m_MemberGroups); }
+
+		public void MemberGroupList(string memberGroups)
+		{ m_MemberGroups = string.Copy(memberGroups); }
+
+		/// <summary> 
+		/// COMPUTERNAME Method
+		/// </summary>	
+		public string ComputerName()
+		{ return (m_ComputerName); }
+
+		/// <summary> 
+		/// COMPUTERIP Method
+		/// </summary>		
+		public string ComputerIP()
+		{ return (m_ComputerIP); }
+
+		/// <summary> 
+		/// USERNAME Method
+		/// </summary>		
+		public string UserName()
+		{ return (m_UserName); }
+
+		/// <summary> 
+		/// DOMAIN Method
+		/// </summary>		
+		public string Domain()
+		{ return (m_Domain); }
+
+		/// <summary> 
+		/// LOGONID Method
+		/// </summary>		
+		public string LogonID()
+		{ return (m_LogonID); }
+
+		/// <summary> 
+		/// DATETIMESTAMP Method
+		/// </summary>		
+		public ValueType DateTimeStamp()
+		{ return (m_DateTimeStamp); }
+
+		private string m_ComputerName;	// COMPUTERNAME
+		private string m_ComputerIP;	// COMPUTERIP
+		private string m_UserName;		// USERNAME
+		private string m_Group;			// GROUPNAME
+		private string m_Domain;		// DOMAINNAME
+		private string m_FullName;		// MACHINE\USERNAME
+		private string m_LogonID;		// LOGONID
+        private string m_MemberGroups;  // MEMBERGROUPS
+		private ValueType m_DateTimeStamp;	// DATETIMESTAMP
+	}
+}
