@@ -236,7 +236,7 @@ namespace SSOAuth
 			if (m_ssoAuthServer != null)
 			{
 				m_ssoAuthServer.Stop();
-				if ((IDisposable)m_ssoAuthServer as IDisposable != null)
+				if (m_ssoAuthServer as IDisposable != null)
 				{
 					((IDisposable)m_ssoAuthServer).Dispose();	
 				}
@@ -254,7 +254,7 @@ namespace SSOAuth
 				Encoding ascii = Encoding.UTF8;
                 m_sslStreamClient.Write(ascii.GetBytes(message));
                 m_sslStreamClient.Flush();
-				if ((IDisposable)ascii as IDisposable != null)
+				if (ascii as IDisposable != null)
 				{
 					((IDisposable)ascii).Dispose();
 				}
@@ -275,7 +275,7 @@ namespace SSOAuth
 			}
 			if (m_ssoAuthServer != null)
 			{
-				if ((IDisposable)m_ssoAuthServer as IDisposable != null)
+				if (m_ssoAuthServer as IDisposable != null)
 				{
 					((IDisposable)m_ssoAuthServer).Dispose();
 				}
@@ -566,7 +566,7 @@ namespace SSOAuth
 			Encoding ascii = Encoding.UTF8;
 			sslStream.Write(ascii.GetBytes(response)); 
 			sslStream.Flush(); 
-			if ((IDisposable)ascii as IDisposable != null)
+			if (ascii as IDisposable != null)
 			{
 				((IDisposable)ascii).Dispose();
 			}

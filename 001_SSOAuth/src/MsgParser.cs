@@ -104,7 +104,7 @@ namespace SSOAuth
 				}
 				if (context != null)
 				{
-					if ((IDisposable)context as IDisposable != null)
+					if (context as IDisposable != null)
 					{
 						((IDisposable)context).Dispose();
 					}

@@ -129,6 +129,11 @@ namespace SSOAuth
                 Stop();
                 return;
             }
+            if (m_ssoSecurityEventListener != null)
+            {
+                m_ssoSecurityEventListener.Dispose();
+            }
+            m_ssoSecurityEventListener = new SecurityEventListener(m_bModeServer);
             // A new thread is made only when none exists or the last one has ended or never
             // started. This keeps a repeated start from running two expiry loops.
             if( (m_dbThread == null) ||
@@ -365,9 +370,7 @@ namespace SSOAuth
             String[] sArgs = Environment.GetCommandLineArgs();
             /* Get substring containing executable's relative path */
             int nPos = sArgs[0].IndexOf("GTA-SSOAuth.exe");
-            // This constructor always uses mode 1, because it runs before OnStart reads the
-            // configured mode.
-            m_ssoSecurityEventListener = new SecurityEventListener();
+            // The security log listener is built in OnStart, once the configured mode is known.
             m_commManager = CommManager.GetInstance();
             m_ssoEventLog = SSOAuthEventLog.GetInstance();
             m_userDB = UserDB.GetInstance();

@@ -108,7 +108,8 @@ namespace SSOAuth
 
         /// <summary>
         /// Runs for every new Security log entry. 528 and 540 carry their fields at older
-        /// positions. 4624 uses newer positions and its own parser. All other ids are ignored.
+        /// positions. 4624 uses newer positions and its own parser. 538 is a logoff in the older
+        /// layout. All other ids are ignored.
         /// </summary>
         public void OnLogEntry(Object sender, System.Diagnostics.EntryWrittenEventArgs e)
         {
@@ -124,6 +125,9 @@ namespace SSOAuth
                 break;
             case 4624:
                 ProcessLogon2k8(ev);
+                break;
+            case 538:
+                ProcessLogoff(ev);
                 break;
             }
         }

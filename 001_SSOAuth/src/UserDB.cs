@@ -315,6 +315,144 @@ namespace SSOAuth
             return sb.ToString();
         }
 
+        /// <summary>
+        /// Every record as an "UpdateUser" message, one after another. Returns an empty string for
+        /// an empty store.
+        /// </summary>
+        public string AllItemsToXML()
+        {
+            StringBuilder sb = new StringBuilder();
+            SSOAuthEventLog eventLog = SSOAuthEventLog.GetInstance();
+
+            mutexArray.WaitOne();
+            try
+            {
+                foreach (UserInfo userInfo in m_ArrayUserInfo.Values)
+                {
+                    sb.Append(userInfo.ToXML("UpdateUser"));
+                }
+            }
+            catch (Exception e)
+            {
+                eventLog.WriteEntry("[" + "UserDB.cpp" + ":" + 480 + "]  " + e.ToString(),
+                    System.Diagnostics.EventLogEntryType.Error);
+            }
+            mutexArray.ReleaseMutex();
+            return sb.ToString();
+        }
+
+        /// <summary>
+        /// With an address, removes the record stored under it if its user name matches, ignoring
+        /// case. Without one, as a logoff gives, removes every record with the same user name,
+        /// domain and logon ID.
+        /// </summary>
+        public void RemoveItem(UserInfo userInfo)
+        {
+            String key = userInfo.ComputerIP();
+            SSOAuthEventLog eventLog = SSOAuthEventLog.GetInstance();
+
+            mutexArray.WaitOne();
+            try
+            {
+                UserInfo stored;
+                if (!string.IsNullOrEmpty(key))
+                {
+                    if (m_ArrayUserInfo.TryGetValue(key, out stored) &&
+                        (string.Compare(stored.UserName(), userInfo.UserName(), true) == 0))
+                    {
+                        m_ArrayUserInfo.Remove(key);
+                    }
+                }
+                else
+                {
+                    RemoveWhere(delegate(UserInfo item)
+                    {
+                        return (string.Compare(item.UserName(), userInfo.UserName(), true) == 0) &&
+                            (string.Compare(item.Domain(), userInfo.Domain(), true) == 0) &&
+                            (string.Compare(item.LogonID(), userInfo.LogonID(), true) == 0);
+                    });
+                }
+            }
+            catch (Exception e)
+            {
+                eventLog.WriteEntry("[" + "UserDB.cpp" + ":" + 520 + "]  " + e.ToString(),
+                    System.Diagnostics.EventLogEntryType.Error);
+            }
+            mutexArray.ReleaseMutex();
+        }
+
+        /// <summary>
+        /// Writes each stored record's XML to the event log, or one entry saying the store is
+        /// empty.
+        /// </summary>
+        public void DumpDictionaryToLog()
+        {
+            SSOAuthEventLog eventLog = SSOAuthEventLog.GetInstance();
+
+            mutexArray.WaitOne();
+            try
+            {
+                if (m_ArrayUserInfo.Count == 0)
+                {
+                    eventLog.WriteEntry("User dictionary is empty");
+                }
+                foreach (UserInfo userInfo in m_ArrayUserInfo.Values)
+                {
+                    eventLog.WriteEntry("User dictionary: " + userInfo.ToXML("UpdateUser"));
+                }
+            }
+            catch (Exception e)
+            {
+                eventLog.WriteEntry("[" + "UserDB.cpp" + ":" + 550 + "]  " + e.ToString(),
+                    System.Diagnostics.EventLogEntryType.Error);
+            }
+            mutexArray.ReleaseMutex();
+        }
+
+        /// <summary>
+        /// Removes each record whose time stamp is more than SecondsValid() seconds before now
+        /// (UTC).
+        /// </summary>
+        public void RemoveExpiredEntries()
+        {
+            DateTime now = DateTime.UtcNow;
+            SSOAuthEventLog eventLog = SSOAuthEventLog.GetInstance();
+
+            mutexArray.WaitOne();
+            try
+            {
+                RemoveWhere(delegate(UserInfo item)
+                {
+                    return (now - (DateTime)item.DateTimeStamp()).TotalSeconds > m_dSecondsValid;
+                });
+            }
+            catch (Exception e)
+            {
+                eventLog.WriteEntry("[" + "UserDB.cpp" + ":" + 580 + "]  " + e.ToString(),
+                    System.Diagnostics.EventLogEntryType.Error);
+            }
+            mutexArray.ReleaseMutex();
+        }
+
+        /// <summary>
+        /// Removes every record that matches. The caller holds mutexArray.
+        /// </summary>
+        private void RemoveWhere(Predicate<UserInfo> match)
+        {
+            List<string> keys = new List<string>();
+            foreach (KeyValuePair<string, UserInfo> pair in m_ArrayUserInfo)
+            {
+                if (match(pair.Value))
+                {
+                    keys.Add(pair.Key);
+                }
+            }
+            foreach (string key in keys)
+            {
+                m_ArrayUserInfo.Remove(key);
+            }
+        }
+
         #region IDisposable Members
 
         protected virtual void Dispose(bool disposing)

@@ -6,6 +6,17 @@ namespace SSOAuth
 {
 	public class UserInfo : IDisposable
 	{		 
+		public UserInfo(string computerName, string computerIP, string userName,
+			string domainName, string logonID, DateTime dateTimeStamp)
+		{
+			m_ComputerName = computerName;
+			m_ComputerIP = computerIP;
+			m_UserName = userName;
+			m_Domain = domainName;
+			m_LogonID = logonID;
+			m_DateTimeStamp = dateTimeStamp;
+		}
+
 		// public implementation of Dispose pattern.
 		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
 		{
@@ -26,7 +37,7 @@ namespace SSOAuth
 			ValueType obj = m_DateTimeStamp;
 			if (obj != null)
 			{
-				if ((IDisposable) obj as IDisposable != null)
+				if (obj as IDisposable != null)
 				{
 					((IDisposable)obj).Dispose();
 				}
@@ -40,6 +51,24 @@ namespace SSOAuth
 				Replace(@">", @"&gt;").
 				Replace("\"", @"&quot;").
 				Replace(@"'", @"&apos;"));
+		}
+
+		/// <summary> 
+		/// One whole message: the record as a TAG element inside SSOAuth, each field an
+		/// attribute, a null field as "".
+		/// </summary>	
+		public string ToXML(string tag)
+		{
+			return "<SSOAuth><" + tag +
+				" id=\"" + EncodeXML(m_LogonID ?? "") +
+				"\" name=\"" + EncodeXML(m_UserName ?? "") +
+				"\" ip=\"" + EncodeXML(m_ComputerIP ?? "") +
+				"\" computer=\"" + EncodeXML(m_ComputerName ?? "") +
+				"\" domain=\"" + EncodeXML(m_Domain ?? "") +
+				"\" group=\"" + EncodeXML(m_Group ?? "") +
+				"\" fullName=\"" + EncodeXML(m_FullName ?? "") +
+				"\" memberGroups=\"" + EncodeXML(m_MemberGroups ?? "") +
+				"\" /></SSOAuth>";
 		}
 
 		/// <summary> 
