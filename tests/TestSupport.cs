@@ -43,7 +43,9 @@ namespace SSOAuth.Tests
 
         public void WaitUntilRunning()
         {
-            Until(() => Controller.IsServiceRunning(), "the service to run");
+            // Until the new process has recorded itself, the controller finds no service.
+            Until(() => { try { return Controller.IsServiceRunning(); } catch (InvalidOperationException) { return false; } },
+                "the service to run");
         }
 
         public void Dispose()
@@ -90,14 +92,18 @@ namespace SSOAuth.Tests
     }
 
     /// <summary>
-    /// The Application log from the moment this watch was made.
+    /// The Application log from the moment this watch was made; one that does not exist yet is empty.
     /// </summary>
     public sealed class ApplicationLog
     {
-        private readonly int m_iStart = new EventLog("Application").Entries.Count;
+        private readonly int m_iStart = EventLog.Exists("Application") ? new EventLog("Application").Entries.Count : 0;
 
         public bool Contains(string sText)
         {
+            if (!EventLog.Exists("Application"))
+            {
+                return false;
+            }
             EventLogEntryCollection entries = new EventLog("Application").Entries;
             for (int i = m_iStart; i < entries.Count; i++)
             {
