@@ -107,9 +107,18 @@ namespace SSOAuth.Tests
             EventLogEntryCollection entries = new EventLog("Application").Entries;
             for (int i = m_iStart; i < entries.Count; i++)
             {
-                if (entries[i].Message.Contains(sText))
+                // Mono's file event log throws for an entry that another process is still writing, or
+                // that a thread aborted in mid-write left cut off for good: pass over it; the next
+                // poll reads it again.
+                try
                 {
-                    return true;
+                    if (entries[i].Message.Contains(sText))
+                    {
+                        return true;
+                    }
+                }
+                catch (NullReferenceException)
+                {
                 }
             }
             return false;
