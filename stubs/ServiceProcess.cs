@@ -56,7 +56,7 @@ namespace System.ServiceProcess
         }
 
         /// <summary>
-        /// Records the service, starts it and answers control requests until it stops, then
+        /// Starts the service, records it and answers control requests until it stops, then
         /// records it as stopped.
         /// </summary>
         public static void Run(ServiceBase service)
@@ -66,10 +66,12 @@ namespace System.ServiceProcess
 
             service.m_listener = new TcpListener(IPAddress.Loopback, 0);
             service.m_listener.Start();
+            // As under the Service Control Manager, the service reads as running only once OnStart
+            // has returned.
+            service.OnStart(new string[0]);
             File.WriteAllLines(sRecord, new string[] { sPath,
                 ((IPEndPoint)service.m_listener.LocalEndpoint).Port.ToString() });
 
-            service.OnStart(new string[0]);
             while (!service.m_bStopped)
             {
                 TcpClient client;
