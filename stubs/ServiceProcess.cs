@@ -69,8 +69,7 @@ namespace System.ServiceProcess
             // As under the Service Control Manager, the service reads as running only once OnStart
             // has returned.
             service.OnStart(new string[0]);
-            File.WriteAllLines(sRecord, new string[] { sPath,
-                ((IPEndPoint)service.m_listener.LocalEndpoint).Port.ToString() });
+            WriteRecord(sRecord, sPath, ((IPEndPoint)service.m_listener.LocalEndpoint).Port.ToString());
 
             while (!service.m_bStopped)
             {
@@ -113,7 +112,23 @@ namespace System.ServiceProcess
                 }
             }
             service.m_listener.Stop();
-            File.WriteAllLines(sRecord, new string[] { sPath });
+            WriteRecord(sRecord, sPath);
+        }
+
+        /// <summary>
+        /// Written beside the record and renamed over it, so that a reader never finds it empty.
+        /// </summary>
+        private static void WriteRecord(string sRecord, params string[] lines)
+        {
+            File.WriteAllLines(sRecord + ".new", lines);
+            if (File.Exists(sRecord))
+            {
+                File.Replace(sRecord + ".new", sRecord, null);
+            }
+            else
+            {
+                File.Move(sRecord + ".new", sRecord);
+            }
         }
 
         internal static string RecordFile(string sServiceName)
