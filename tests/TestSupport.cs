@@ -6,6 +6,7 @@ using System.IO;
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Authentication;
 using System.Text;
 using System.Threading;
 using ConfigTool::SSOAuthConfig;
@@ -173,7 +174,7 @@ namespace SSOAuth.Tests
         {
             TcpClient client = new TcpClient("localhost", port);
             SslStream stream = new SslStream(client.GetStream(), false);
-            stream.AuthenticateAsClient("localhost");
+            stream.AuthenticateAsClient("localhost", null, SslProtocols.Tls12, false);
             return new Peer(client, stream);
         }
 

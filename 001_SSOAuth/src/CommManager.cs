@@ -430,7 +430,7 @@ namespace SSOAuth
 			try
 			{
 				sslStream = new SslStream(client.GetStream(), false);								
-				sslStream.AuthenticateAsServer(m_serverCert, false, SslProtocols.Tls, false);
+				sslStream.AuthenticateAsServer(m_serverCert, false, SslProtocols.Tls12, false);
 				while (client.Connected)
 				{
 					try

@@ -50,8 +50,9 @@ namespace SSOAuth
                 mutexClass.WaitOne();
                 if (instance == null)
 				{
-					instance = new SSOAuthEventLog();
-					instance.Initialize();
+					SSOAuthEventLog log = new SSOAuthEventLog();
+					log.Initialize();
+					instance = log;
 				}
                 mutexClass.ReleaseMutex();
 			}
@@ -65,11 +66,11 @@ namespace SSOAuth
 		
 		private void Initialize()
 		{
-			instance.BeginInit();
+			this.BeginInit();
 			//	 Assign the log and source of this EventLog instance.     			
-			instance.Log = "Application";	
-			instance.Source = SSOAuthWinService.m_appName; 										
-			instance.EndInit();
+			this.Log = "Application";	
+			this.Source = SSOAuthWinService.m_appName; 										
+			this.EndInit();
 		}		
 	}
 }

@@ -262,7 +262,7 @@ namespace SSOAuth
                 return bRes;
             }
 
-            System.IO.StreamReader conf = new System.IO.StreamReader(confFile);
+            using( System.IO.StreamReader conf = new System.IO.StreamReader(confFile) )
             if( conf != null )
             {
                 String line = conf.ReadLine();

@@ -40,7 +40,7 @@ namespace SSOAuth
             {
                 if (!bInitialized)
                 {
-                    base.Dispose(true);
+                    Dispose(true);
                 }
             }
         }
@@ -62,7 +62,7 @@ namespace SSOAuth
             {
                 if (!bInitialized)
                 {
-                    base.Dispose(true);
+                    Dispose(true);
                 }
             }
         }
@@ -80,7 +80,7 @@ namespace SSOAuth
             {
                 if (!bInitialized)
                 {
-                    base.Dispose(true);
+                    Dispose(true);
                 }
             }
         }
@@ -98,7 +98,7 @@ namespace SSOAuth
             {
                 if (!bInitialized)
                 {
-                    base.Dispose(true);
+                    Dispose(true);
                 }
             }
         }

@@ -184,6 +184,8 @@ namespace SSOAuth
                     foreach (SearchResult result in groups)
                     {
                         ResultPropertyCollection resCollection = result.Properties;
+                        if (entry != null)
+                            entry.Dispose();
                         entry = result.GetDirectoryEntry();
                         if (resCollection.Contains("primaryGroupToken"))
                         {
@@ -311,7 +313,10 @@ namespace SSOAuth
                 eventLog.WriteEntry("[" + "UserDB.cpp" + ":" + 450 + "]  " + e.ToString(),
                     System.Diagnostics.EventLogEntryType.Error);
             }
-            mutexArray.ReleaseMutex();
+            finally
+            {
+                mutexArray.ReleaseMutex();
+            }
             return sb.ToString();
         }
 
@@ -406,7 +411,10 @@ namespace SSOAuth
                 eventLog.WriteEntry("[" + "UserDB.cpp" + ":" + 550 + "]  " + e.ToString(),
                     System.Diagnostics.EventLogEntryType.Error);
             }
-            mutexArray.ReleaseMutex();
+            finally
+            {
+                mutexArray.ReleaseMutex();
+            }
         }
 
         /// <summary>
