@@ -1,6 +1,7 @@
 extern alias ConfigTool;
 
 using System;
+using System.Diagnostics;
 using System.IO;
 using ConfigTool::SSOAuthConfig;
 using Xunit;
@@ -8,7 +9,7 @@ using Xunit;
 namespace SSOAuth.Tests
 {
     /// <summary>
-    /// The configuration tool's file, read by the service's rules.
+    /// The configuration tool, and its file read by the service's rules.
     /// </summary>
     public class ConfigFileTests
     {
@@ -34,6 +35,22 @@ namespace SSOAuth.Tests
             Assert.Equal("gateway.example", read.RemoteAddress());
             Assert.Equal("a=b", read.CertSubject());
             File.Delete(m_sFile);
+        }
+
+        [Fact]
+        public void ToolOpensUnderAnotherName()
+        {
+            string sExe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "gta-ssoauthconfig.exe");
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GTA-SSOAuthConfig.exe"), sExe, true);
+            ProcessStartInfo startInfo = new ProcessStartInfo("xvfb-run", "-a timeout 10 mono \"" + sExe + "\"");
+            startInfo.UseShellExecute = false;
+            using (Process process = Process.Start(startInfo))
+            {
+                process.WaitForExit();
+                // 124: the window was still open when timeout closed it.
+                Assert.Equal(124, process.ExitCode);
+            }
+            File.Delete(sExe);
         }
 
         [Fact]

@@ -22,7 +22,8 @@ namespace SSOAuth.Tests
         public void ServiceRunsUntilStoppedAndTheControllerStartsAndCommandsIt()
         {
             ApplicationLog log = new ApplicationLog();
-            using (ServiceRun service = new ServiceRun(ServiceRun.Config(false, ServiceRun.FreePort())))
+            // An executable renamed, here only in case, still finds the configuration beside it.
+            using (ServiceRun service = new ServiceRun(ServiceRun.Config(false, ServiceRun.FreePort()), "gta-ssoauth.exe"))
             {
                 service.WaitUntilRunning();
                 Assert.True(service.Controller.bServiceStop());

@@ -27,11 +27,11 @@ namespace SSOAuth.Tests
         public readonly SSOAuthController Controller = new SSOAuthController();
         public readonly Process Process;
 
-        public ServiceRun(ConfigFile config)
+        public ServiceRun(ConfigFile config, string sExeName = "GTA-SSOAuth.exe")
         {
             Folder = Path.Combine(Path.GetTempPath(), "ssoauth-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Folder);
-            string sExe = Path.Combine(Folder, "GTA-SSOAuth.exe");
+            string sExe = Path.Combine(Folder, sExeName);
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GTA-SSOAuth.exe"), sExe);
             if (config != null)
             {

@@ -369,7 +369,7 @@ namespace SSOAuth
             /* Force singleton instances to be constructed */
             String[] sArgs = Environment.GetCommandLineArgs();
             /* Get substring containing executable's relative path */
-            int nPos = sArgs[0].IndexOf("GTA-SSOAuth.exe");
+            int nPos = sArgs[0].LastIndexOfAny(new char[] { '\\', '/' }) + 1;
             // The security log listener is built in OnStart, once the configured mode is known.
             m_commManager = CommManager.GetInstance();
             m_ssoEventLog = SSOAuthEventLog.GetInstance();
@@ -386,8 +386,7 @@ namespace SSOAuth
             m_sCertSubject = null;
 
             // Keeps the argument up to the executable's file name, which is the directory with its
-            // trailing separator. If the name is not found, IndexOf returns -1, Substring throws,
-            // and the constructor fails.
+            // trailing separator, or "" for a bare file name.
             m_sRelativePath = sArgs[0].Substring(0, nPos);
         }
         ///<summary>

@@ -78,10 +78,9 @@ namespace SSOAuthConfig
             bool bSuccess;
             string sFile, sPath;
             string[] arrayCommandLine = Environment.GetCommandLineArgs();
-            // The executable name is matched case-sensitively. If it is not found, IndexOf returns
-            // -1 and Substring throws. The prefix kept includes the trailing separator, so
-            // "C:\Tools\GTA-SSOAuthConfig.exe" gives "C:\Tools\".
-            int len = arrayCommandLine[0].IndexOf("GTA-SSOAuthConfig.exe");
+            // The prefix kept is the executable's folder with its trailing separator, so
+            // "C:\Tools\GTA-SSOAuthConfig.exe" gives "C:\Tools\", and a bare file name gives "".
+            int len = arrayCommandLine[0].LastIndexOfAny(new char[] { '\\', '/' }) + 1;
             sPath = arrayCommandLine[0].Substring(0, len);
 
             m_sRelativePath = sPath;
@@ -600,13 +599,15 @@ namespace SSOAuthConfig
             configFile.CertSubject(m_cbCert.SelectedItem.ToString());
 
             // A running service is stopped before the file is written and started again
-            // afterwards, so it reads the new settings.
+            // afterwards, so it reads the new settings. A stopped service stays stopped.
+            bool bRunning = false;
             if (m_bServiceInstalled == true)
             {
                 m_btnStart.Enabled = false;
                 m_btnStop.Enabled = false;
 
-                if (controller.IsServiceRunning() == true)
+                bRunning = controller.IsServiceRunning();
+                if (bRunning == true)
                 {
                     controller.bServiceStop();
                 }
@@ -616,15 +617,19 @@ namespace SSOAuthConfig
 
             if (m_bServiceInstalled == true)
             {
-                if (controller.bServiceStart() == true)
+                if (bRunning == true && controller.bServiceStart() == true)
                 {
                     m_btnStart.Enabled = false;
                     m_btnStop.Enabled = true;
+                    m_btnView.Enabled = true;
+                    m_btnClear.Enabled = true;
                 }
                 else
                 {
                     m_btnStart.Enabled = true;
                     m_btnStop.Enabled = false;
+                    m_btnView.Enabled = false;
+                    m_btnClear.Enabled = false;
                 }
             }
         }
