@@ -12,7 +12,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Security.Authentication;
 using System.Runtime.ExceptionServices;
-using System.Runtime.InteropServices;
 
 namespace SSOAuth
 {
@@ -107,7 +106,7 @@ namespace SSOAuth
 						m_ssoAuthClient.Client.Disconnect(false);
 						eventLog.WriteEntry("[" + "CommManager.cpp" + ":" + 133 + "]  " + e.ToString(), EventLogEntryType.Error);
 					}
-					if((IDisposable)parser as IDisposable != null)
+					if(parser != null)
 					{
 						parser.Dispose();
 					}
@@ -134,20 +133,19 @@ namespace SSOAuth
 				}
 				m_ssoAuthClient.Close();
 			}
-			if ((IDisposable)sslStream as IDisposable != null)	
+			if (sslStream != null)	
 			{
 				sslStream.Dispose();
 				m_sslStreamClient=null;
 			}
-			if ((IDisposable)m_ssoAuthClient as IDisposable != null)	
+			if (m_ssoAuthClient != null)	
 			{
-				((IDisposable)m_ssoAuthClient).Dispose();
+				m_ssoAuthClient.Dispose();
 			
 				m_ssoAuthClient=null;
 			}
 		}		
 		
-		[return: MarshalAs(UnmanagedType.U1)]
 		private static Boolean bValidateServerCert(
             	object sender,
                           X509Certificate certificate,
@@ -282,16 +280,13 @@ namespace SSOAuth
 			}
 			if (m_serverCert != null)
 			{
-				if ((IDisposable)m_serverCert as IDisposable != null)
-				{
-					((IDisposable)m_serverCert).Dispose();
-				}
+				m_serverCert.Dispose();
 			}			
-			if ((IDisposable)m_ssoAuthClient as IDisposable != null)
+			if (m_ssoAuthClient != null)
 			{
-				((IDisposable)m_ssoAuthClient).Dispose();
+				m_ssoAuthClient.Dispose();
 			}
-			if ((IDisposable)m_sslStreamClient as IDisposable != null)
+			if (m_sslStreamClient != null)
 			{
 				m_sslStreamClient.Dispose();
 			}			
@@ -363,10 +358,7 @@ namespace SSOAuth
 	
 			if (m_serverCert != null)
 			{
-				if ((IDisposable)m_serverCert as IDisposable != null)
-				{
-					((IDisposable)m_serverCert).Dispose();
-				}
+				m_serverCert.Dispose();
 				m_serverCert = null;
 			}
 
@@ -444,7 +436,7 @@ namespace SSOAuth
 							{
 								vSendResponse(sslStream, parser.ResponseString());
 							}
-							if((IDisposable)parser as IDisposable != null)
+							if(parser != null)
 							{
 								parser.Dispose();
 							}
@@ -475,20 +467,14 @@ namespace SSOAuth
 				if (sslStream != null)
 				{
 					sslStream.Close();
-					if ((IDisposable)sslStream as IDisposable != null)	
-					{
-						sslStream.Dispose();
-					}
+					sslStream.Dispose();
 				}
 			}
 			eventLog.WriteEntry("Client Disconnected: " + clientIP.ToString());
 			if (client != null)
 			{
 				client.Close();
-				if ((IDisposable)client as IDisposable != null)
-				{
-					((IDisposable)client).Dispose();
-				}
+				client.Dispose();
 			}
 		}
 		
@@ -534,7 +520,7 @@ namespace SSOAuth
 				return messageData.ToString();
 		}
 		
-		private void vPrintCertInfo(X509Certificate2 cert, [MarshalAs(UnmanagedType.U1)] Boolean bSelected)
+		private void vPrintCertInfo(X509Certificate2 cert, Boolean bSelected)
 		{
 			SSOAuthEventLog eventLog = SSOAuthEventLog.GetInstance();
 			
@@ -573,7 +559,7 @@ namespace SSOAuth
 		}
 
         [HandleProcessCorruptedStateExceptions]
-        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        protected override void Dispose(bool disposing)
         {
 			if (disposing)
 			{

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.Text;
 using System.Xml;
-using System.Runtime.InteropServices;
 
 
 namespace SSOAuth
@@ -17,7 +16,7 @@ namespace SSOAuth
 		}
 		
 		// public implementation of Dispose pattern.
-		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+		protected virtual void Dispose(bool disposing)
 		{
 			if (disposing)
 			{
@@ -99,7 +98,7 @@ namespace SSOAuth
 					if (xmlReader != null)
 					{
 						xmlReader.Close();
-						((IDisposable)xmlReader).Dispose();
+						xmlReader.Dispose();
 					}
 				}
 				if (context != null)
@@ -199,7 +198,7 @@ namespace SSOAuth
 				{
 					colUsers.RemoveItem(user);				
 				}
-				if ((IDisposable)user as IDisposable != null)	
+				if (user != null)	
 				{
 					user.Dispose();
 				}

@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Threading;
 using System.Runtime.ExceptionServices;
-using System.Runtime.InteropServices;
 
 namespace SSOAuth
 {
@@ -15,7 +14,7 @@ namespace SSOAuth
 		private static Mutex mutexClass = new Mutex();
 
         [HandleProcessCorruptedStateExceptions]
-        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        protected override void Dispose(bool disposing)
         {
 			if (disposing)
 			{

@@ -30,7 +30,7 @@ namespace SSOAuth
             {
                 if (container != null)
                 {
-                    container.Add((System.ComponentModel.IComponent)this);
+                    container.Add(this);
                 }
                 InitializeComponent();
                 Initialize(bServerMode);
@@ -52,7 +52,7 @@ namespace SSOAuth
             {
                 if (container != null)
                 {
-                    container.Add((System.ComponentModel.IComponent)this);
+                    container.Add(this);
                 }
                 InitializeComponent();
                 Initialize(1);

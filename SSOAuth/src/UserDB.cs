@@ -116,7 +116,7 @@ namespace SSOAuth
                         {
                             // primaryGroupID holds only a number. The second search below turns it
                             // into a group name.
-                            sPrimaryGroupID = (string)valCollection[0].ToString();
+                            sPrimaryGroupID = valCollection[0].ToString();
                         }
                     }
 

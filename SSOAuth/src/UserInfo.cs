@@ -1,6 +1,5 @@
 using System;
 using System.Security.Principal;
-using System.Runtime.InteropServices;
 
 namespace SSOAuth
 {
@@ -18,7 +17,7 @@ namespace SSOAuth
 		}
 
 		// public implementation of Dispose pattern.
-		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+		protected virtual void Dispose(bool disposing)
 		{
 			if (disposing)
 			{
