@@ -58,7 +58,6 @@ namespace SSOAuth
 		{			
 			string msgFromServer = null;
 			MsgParser parser = null;
-			SslStream sslStream = null;
 			
 			SSOAuthEventLog eventLog = SSOAuthEventLog.GetInstance();
 			eventLog.WriteEntry("Initializing Client");
@@ -85,15 +84,13 @@ namespace SSOAuth
 					parser = null;
 					try
 					{
-						sslStream = m_sslStreamClient;
-						msgFromServer = ReadMessage(sslStream);
+						msgFromServer = ReadMessage(m_sslStreamClient);
 						if (!string.IsNullOrEmpty(msgFromServer))
 						{
 							parser = new MsgParser(msgFromServer);
 							if (parser.bProcessMsg() != 0)
 							{
-								sslStream=m_sslStreamClient;
-								vSendResponse(sslStream, parser.ResponseString());
+								vSendResponse(m_sslStreamClient, parser.ResponseString());
 							}
 						}
 						else
@@ -126,16 +123,15 @@ namespace SSOAuth
 			}
 			finally
 			{	
-				sslStream = m_sslStreamClient;
-				if (sslStream != null)
+				if (m_sslStreamClient != null)
 				{
-					sslStream.Close();
+					m_sslStreamClient.Close();
 				}
 				m_ssoAuthClient.Close();
 			}
-			if (sslStream != null)	
+			if (m_sslStreamClient != null)	
 			{
-				sslStream.Dispose();
+				m_sslStreamClient.Dispose();
 				m_sslStreamClient=null;
 			}
 			if (m_ssoAuthClient != null)	
@@ -169,11 +165,7 @@ namespace SSOAuth
 		{						
 			TcpClient client = null;
 			Thread t=null;            
-			Exception exc = null;
-			SSOAuthEventLog eventLog = null;
-			ArgumentNullException objEx = null;
-
-			eventLog = SSOAuthEventLog.GetInstance();
+			SSOAuthEventLog eventLog = SSOAuthEventLog.GetInstance();
 
 			if (bServerLoadCert(certSubject) == 0)
 			{
@@ -204,8 +196,7 @@ namespace SSOAuth
 				}
 				catch (System.ArgumentNullException e)
 				{	
-					objEx = e;
-					eventLog.WriteEntry("[" + "CommManager.cpp" + ":" + 202 + "]  " + objEx.ToString(), EventLogEntryType.Error);
+					eventLog.WriteEntry("[" + "CommManager.cpp" + ":" + 202 + "]  " + e.ToString(), EventLogEntryType.Error);
 				}
 				catch (System.Net.Sockets.SocketException)
 				{
@@ -219,8 +210,7 @@ namespace SSOAuth
 				}
 				catch (System.Exception e)
 				{					
-					exc = e;
-					eventLog.WriteEntry("[" + "CommManager.cpp" + ":" + 223 + "]  " + exc.ToString(), EventLogEntryType.Error);
+					eventLog.WriteEntry("[" + "CommManager.cpp" + ":" + 223 + "]  " + e.ToString(), EventLogEntryType.Error);
 				}	
 				attempts++;
 			}						

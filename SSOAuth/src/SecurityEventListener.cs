@@ -114,7 +114,6 @@ namespace SSOAuth
         public void OnLogEntry(Object sender, System.Diagnostics.EntryWrittenEventArgs e)
         {
             EventLogEntry ev = e.Entry;
-            SSOAuthEventLog eventLog = SSOAuthEventLog.GetInstance();
             int iEventId = ev.EventID;
 
             switch( iEventId )
@@ -147,8 +146,6 @@ namespace SSOAuth
 
         private void ProcessLogon(EventLogEntry entry)
         {
-            SSOAuthEventLog eventLog = SSOAuthEventLog.GetInstance();
-
             if ((entry != null) && (entry.ReplacementStrings != null))
             {
                 string sIPAddress = entry.ReplacementStrings[13]; 
@@ -193,8 +190,6 @@ namespace SSOAuth
         /// </summary>
         private void ProcessLogon2k8(EventLogEntry entry)
         {
-            SSOAuthEventLog eventLog = SSOAuthEventLog.GetInstance();
-
             if ((entry != null) && (entry.ReplacementStrings != null))
             {
                 string sTargetUserName = entry.ReplacementStrings[5];
@@ -235,8 +230,6 @@ namespace SSOAuth
         /// </summary>
         private void ProcessLogoff(EventLogEntry entry)
         {
-            SSOAuthEventLog eventLog = SSOAuthEventLog.GetInstance();
-
             if ((entry != null) && (entry.ReplacementStrings != null))
             {
                 string sTargetUserName = entry.ReplacementStrings[0];

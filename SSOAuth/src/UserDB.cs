@@ -252,7 +252,6 @@ namespace SSOAuth
         /// </summary>
         public void ClearDictionary()
         {
-            Exception e = null;
             SSOAuthEventLog eventLog = SSOAuthEventLog.GetInstance();
 
             mutexArray.WaitOne();
@@ -262,8 +261,7 @@ namespace SSOAuth
             }
             catch (Exception ex)
             {
-                e = ex;
-                eventLog.WriteEntry("[" + "UserDB.cpp" + ":" + 324 + "]  " + e.ToString(),
+                eventLog.WriteEntry("[" + "UserDB.cpp" + ":" + 324 + "]  " + ex.ToString(),
                     System.Diagnostics.EventLogEntryType.Error);
             
             }
@@ -291,7 +289,6 @@ namespace SSOAuth
         {
             StringBuilder sb = new StringBuilder();
             SSOAuthEventLog eventLog = SSOAuthEventLog.GetInstance();
-            ArgumentException e = null;
 
             if (string.IsNullOrEmpty(key))
             {
@@ -309,8 +306,7 @@ namespace SSOAuth
             }
             catch (ArgumentException ex)
             {
-                e = ex;
-                eventLog.WriteEntry("[" + "UserDB.cpp" + ":" + 450 + "]  " + e.ToString(),
+                eventLog.WriteEntry("[" + "UserDB.cpp" + ":" + 450 + "]  " + ex.ToString(),
                     System.Diagnostics.EventLogEntryType.Error);
             }
             finally

@@ -33,12 +33,11 @@ namespace SSOAuth
 		
 		private void vCleanup()
 		{
-			ValueType obj = m_DateTimeStamp;
-			if (obj != null)
+			if (m_DateTimeStamp != null)
 			{
-				if (obj as IDisposable != null)
+				if (m_DateTimeStamp as IDisposable != null)
 				{
-					((IDisposable)obj).Dispose();
+					((IDisposable)m_DateTimeStamp).Dispose();
 				}
 			}			
 		}

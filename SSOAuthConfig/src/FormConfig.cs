@@ -138,11 +138,9 @@ namespace SSOAuthConfig
                 nItem = m_cbCert.FindString(configFile.CertSubject());
             }
 
-            UInt16 Port = configFile.Port();
-            m_textPort.Text = Port.ToString();
+            m_textPort.Text = configFile.Port().ToString();
 
-            UInt16 Valid = configFile.ValidDuration();
-            m_textValid.Text = Valid.ToString();
+            m_textValid.Text = configFile.ValidDuration().ToString();
 
             m_textServer.Text = configFile.RemoteAddress();
 
