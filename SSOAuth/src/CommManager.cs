@@ -239,12 +239,12 @@ namespace SSOAuth
 
 			if (m_ssoAuthClient != null && m_ssoAuthClient.Connected)
 			{
-				Encoding ascii = Encoding.UTF8;
-                m_sslStreamClient.Write(ascii.GetBytes(message));
+				Encoding utf8 = Encoding.UTF8;
+                m_sslStreamClient.Write(utf8.GetBytes(message));
                 m_sslStreamClient.Flush();
-				if (ascii as IDisposable != null)
+				if (utf8 as IDisposable != null)
 				{
-					((IDisposable)ascii).Dispose();
+					((IDisposable)utf8).Dispose();
 				}
 			}
 			else
@@ -255,7 +255,7 @@ namespace SSOAuth
 		/// <summary>
 		///  Ensuring Cleanup
 		/// </summary>
-		private void Dispose()
+		private void vCleanup()
 		{					
 			if (components != null)
 			{
@@ -516,10 +516,10 @@ namespace SSOAuth
 			
 			string sKeyUsage = null;
 			
-			for(IEnumerator enumerator1 = cert.Extensions.GetEnumerator();
-        		enumerator1.MoveNext();)
+			for(IEnumerator enumerator = cert.Extensions.GetEnumerator();
+        		enumerator.MoveNext();)
 			{
-				X509Extension current = (X509Extension) enumerator1.Current;
+				X509Extension current = (X509Extension) enumerator.Current;
 				if(current.Oid.Value.CompareTo("2.5.29.15") == 0)
 				{
 					sKeyUsage = string.Copy(((X509KeyUsageExtension) current).Format(false));   
@@ -539,12 +539,12 @@ namespace SSOAuth
 
 		private void vSendResponse(SslStream sslStream, string response)
 		{
-			Encoding ascii = Encoding.UTF8;
-			sslStream.Write(ascii.GetBytes(response)); 
+			Encoding utf8 = Encoding.UTF8;
+			sslStream.Write(utf8.GetBytes(response)); 
 			sslStream.Flush(); 
-			if (ascii as IDisposable != null)
+			if (utf8 as IDisposable != null)
 			{
-				((IDisposable)ascii).Dispose();
+				((IDisposable)utf8).Dispose();
 			}
 		}
 
@@ -555,7 +555,7 @@ namespace SSOAuth
 			{
 				try
 				{
-                    Dispose();                    
+                    vCleanup();                    
 				}
 				finally
 				{

@@ -266,7 +266,7 @@ namespace SSOAuth
             if( conf != null )
             {
                 String line = conf.ReadLine();
-                String sValue, sTemp;
+                String sValue, sKey;
                 int nPos;
                 while( line != null )
                 {
@@ -281,9 +281,9 @@ namespace SSOAuth
                         else
                         {
                             nPos = line.IndexOf("=");
-                            sTemp = line.Substring( 0, nPos );
+                            sKey = line.Substring( 0, nPos );
                             sValue = line.Substring( nPos + 1 );
-                            if( String.Compare(sTemp, "mode", true) == 0 )
+                            if( String.Compare(sKey, "mode", true) == 0 )
                             {
                                 if( String.Compare( sValue, "server", true ) == 0 )
                                 {
@@ -299,28 +299,28 @@ namespace SSOAuth
                                         line, System.Diagnostics.EventLogEntryType.Warning);
                                 }
                             }
-                            else if( String.Compare( sTemp, "validDuration", true ) == 0 )
+                            else if( String.Compare( sKey, "validDuration", true ) == 0 )
                             {
                                 // A non-number makes Parse throw. ApplyConfiguration catches it,
                                 // and settings read before this line stay in effect. The value is
                                 // in seconds, and the default 28800 is 8 hours.
                                 m_dValidSeconds = double.Parse( sValue );
                             }
-                            else if( String.Compare( sTemp, "port", true ) == 0 )
+                            else if( String.Compare( sKey, "port", true ) == 0 )
                             {
                                 m_iPort = Int32.Parse( sValue );
                             }
-                            else if( String.Compare( sTemp, "remoteAddress", true ) == 0 )
+                            else if( String.Compare( sKey, "remoteAddress", true ) == 0 )
                             {
                                 m_sRemoteAddress = sValue;
                             }
-                            else if( String.Compare( sTemp, "cert", true ) == 0 )
+                            else if( String.Compare( sKey, "cert", true ) == 0 )
                             {
                                 m_sCertSubject = sValue;
                             }
                             else
                             {
-                                m_ssoEventLog.WriteEntry("Ignoring unknown option: " + sTemp,
+                                m_ssoEventLog.WriteEntry("Ignoring unknown option: " + sKey,
                                     System.Diagnostics.EventLogEntryType.Warning);
                             }
                         }

@@ -75,7 +75,7 @@ namespace SSOAuthConfig
         /// </summary>
         private void Initialize()
         {
-            bool bSuccess;
+            bool bRunning;
             string sFile, sPath;
             string[] arrayCommandLine = Environment.GetCommandLineArgs();
             // The prefix kept is the executable's folder with its trailing separator, so
@@ -88,11 +88,11 @@ namespace SSOAuthConfig
 
             try
             {
-                bSuccess = controller.IsServiceRunning();
-                m_btnStart.Enabled = !bSuccess;
-                m_btnStop.Enabled = bSuccess;
-                m_btnView.Enabled = bSuccess;
-                m_btnClear.Enabled = bSuccess;
+                bRunning = controller.IsServiceRunning();
+                m_btnStart.Enabled = !bRunning;
+                m_btnStop.Enabled = bRunning;
+                m_btnView.Enabled = bRunning;
+                m_btnClear.Enabled = bRunning;
             }
             catch (Exception)
             {
@@ -572,7 +572,7 @@ namespace SSOAuthConfig
 
         private void btnApply_Click(object sender, EventArgs e)
         {
-            UInt16 Valid, Port;
+            UInt16 uValid, uPort;
             string sFile = m_sRelativePath + "GTA-SSOAuth.conf";
 
             // Apply is disabled first, so any edit made after this point enables it again through
@@ -581,14 +581,14 @@ namespace SSOAuthConfig
 
             // Text that does not parse leaves the previous port in configFile. MaxLength 5 allows
             // "99999", which exceeds 65535, fails to parse and is ignored.
-            if (UInt16.TryParse(m_textPort.Text, out Port) == true)
+            if (UInt16.TryParse(m_textPort.Text, out uPort) == true)
             {
-                configFile.Port(Port);
+                configFile.Port(uPort);
             }
 
-            if (UInt16.TryParse(m_textValid.Text, out Valid) == true)
+            if (UInt16.TryParse(m_textValid.Text, out uValid) == true)
             {
-                configFile.ValidDuration(Valid);
+                configFile.ValidDuration(uValid);
             }
 
             configFile.RemoteAddress(m_textServer.Text);
