@@ -101,7 +101,7 @@ namespace SSOAuth
 					catch (System.Exception e)
 					{
 						m_ssoAuthClient.Client.Disconnect(false);
-						eventLog.WriteEntry("[" + "CommManager.cpp" + ":" + 133 + "]  " + e.ToString(), EventLogEntryType.Error);
+						eventLog.WriteEntry("[CommManager.cpp:133]  " + e.ToString(), EventLogEntryType.Error);
 					}
 					if(parser != null)
 					{
@@ -111,15 +111,15 @@ namespace SSOAuth
 			}
 			catch (System.Security.Authentication.AuthenticationException e)
 			{
-				eventLog.WriteEntry("[" + "CommManager.cpp" + ":" + 144 + "]  " + e.ToString(), EventLogEntryType.Error);
+				eventLog.WriteEntry("[CommManager.cpp:144]  " + e.ToString(), EventLogEntryType.Error);
 			}
 			catch (System.ArgumentNullException e)
 			{	
-				eventLog.WriteEntry("[" + "CommManager.cpp" + ":" + 149 + "]  " + e.ToString(), EventLogEntryType.Error);				
+				eventLog.WriteEntry("[CommManager.cpp:149]  " + e.ToString(), EventLogEntryType.Error);				
 			}
 			catch (System.Net.Sockets.SocketException e)
 			{    
-				eventLog.WriteEntry("[" + "CommManager.cpp" + ":" + 154 + "]  " + e.ToString(), EventLogEntryType.Error);
+				eventLog.WriteEntry("[CommManager.cpp:154]  " + e.ToString(), EventLogEntryType.Error);
 			}
 			finally
 			{	
@@ -196,7 +196,7 @@ namespace SSOAuth
 				}
 				catch (System.ArgumentNullException e)
 				{	
-					eventLog.WriteEntry("[" + "CommManager.cpp" + ":" + 202 + "]  " + e.ToString(), EventLogEntryType.Error);
+					eventLog.WriteEntry("[CommManager.cpp:202]  " + e.ToString(), EventLogEntryType.Error);
 				}
 				catch (System.Net.Sockets.SocketException)
 				{
@@ -210,7 +210,7 @@ namespace SSOAuth
 				}
 				catch (System.Exception e)
 				{					
-					eventLog.WriteEntry("[" + "CommManager.cpp" + ":" + 223 + "]  " + e.ToString(), EventLogEntryType.Error);
+					eventLog.WriteEntry("[CommManager.cpp:223]  " + e.ToString(), EventLogEntryType.Error);
 				}	
 				attempts++;
 			}						
@@ -385,7 +385,7 @@ namespace SSOAuth
 			}
 			catch (Exception e)
 			{				
-				eventLog.WriteEntry("[" + "CommManager.cpp" + ":" + 319 + "]  " + e.ToString(), EventLogEntryType.Error);
+				eventLog.WriteEntry("[CommManager.cpp:319]  " + e.ToString(), EventLogEntryType.Error);
 			}
 			finally
 			{	
@@ -440,17 +440,17 @@ namespace SSOAuth
 					catch (System.Exception e)
 					{
 						client.Client.Disconnect(false);
-						eventLog.WriteEntry("[" + "CommManager.cpp" + ":" + 415 + "]  " + e.ToString(), EventLogEntryType.Error);
+						eventLog.WriteEntry("[CommManager.cpp:415]  " + e.ToString(), EventLogEntryType.Error);
 					}
 				}	
 			}
 			catch (System.Security.Authentication.AuthenticationException e)
 			{
-				eventLog.WriteEntry("[" + "CommManager.cpp" + ":" + 421 + "]  " + e.ToString(), EventLogEntryType.Error);
+				eventLog.WriteEntry("[CommManager.cpp:421]  " + e.ToString(), EventLogEntryType.Error);
 			}
 			catch (System.Exception e)
 			{			
-				eventLog.WriteEntry("[" + "CommManager.cpp" + ":" + 426 + "]  " + e.ToString(), EventLogEntryType.Error);
+				eventLog.WriteEntry("[CommManager.cpp:426]  " + e.ToString(), EventLogEntryType.Error);
 			}
 			finally
 			{		
@@ -504,7 +504,7 @@ namespace SSOAuth
 			}
 			catch (System.IO.IOException e)
 			{	
-				eventLog.WriteEntry("[" + "CommManager.cpp" + ":" + 253 + "]  " + e.ToString(), EventLogEntryType.Error);
+				eventLog.WriteEntry("[CommManager.cpp:253]  " + e.ToString(), EventLogEntryType.Error);
 			}
 
 				return messageData.ToString();

@@ -90,7 +90,7 @@ namespace SSOAuth
 				}
 				catch (Exception e)
 				{	
-					eventLog.WriteEntry("[" + "MsgParser.cpp" + ":" + 85 + "]  " + e.ToString(), EventLogEntryType.Error);
+					eventLog.WriteEntry("[MsgParser.cpp:85]  " + e.ToString(), EventLogEntryType.Error);
 					eventLog.WriteEntry("XML Message: " + m_Message);
 				}
 				finally

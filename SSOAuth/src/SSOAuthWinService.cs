@@ -202,7 +202,7 @@ namespace SSOAuth
         {
             switch (command)
             {
-                case 128 + 0:
+                case 128:
                 {
                     if (m_userDB != null)
                     {
@@ -211,13 +211,13 @@ namespace SSOAuth
                 }
                 break;
 
-            case 128 + 1:
+            case 129:
                 // Only the lifetime reaches the store at once. Mode, port, address and certificate
                 // take effect on the next communication thread start.
                 ApplyConfiguration();
                 break;
 
-            case 128 + 2:
+            case 130:
                 {
                     if (m_userDB != null)
                     {
@@ -226,7 +226,7 @@ namespace SSOAuth
                 }
                 break;
 
-            case 128 + 3:
+            case 131:
                 {
                     if (m_userDB != null)
                     {
@@ -421,13 +421,13 @@ namespace SSOAuth
                 // An abort outside shutdown is unexpected, so only that case is logged.
                 if (m_bShuttingDown == 0)
                 {
-                    m_ssoEventLog.WriteEntry("[" + "SSOAuthWinService.cpp" + ":" + 349 + "]  " +
+                    m_ssoEventLog.WriteEntry("[SSOAuthWinService.cpp:349]  " +
                         ta.ToString(), System.Diagnostics.EventLogEntryType.Error);
                 }
             }
             catch (Exception e)
             {
-                m_ssoEventLog.WriteEntry("[" + "SSOAuthWinService.cpp" + ":" + 354 + "]  " +
+                m_ssoEventLog.WriteEntry("[SSOAuthWinService.cpp:354]  " +
                     e.ToString(), System.Diagnostics.EventLogEntryType.Error);
             }
 
@@ -457,13 +457,13 @@ namespace SSOAuth
             {
                 if (m_bShuttingDown == 0)
                 {
-                    m_ssoEventLog.WriteEntry("[" + "SSOAuthWinService.cpp" + ":" + 370 + "]  " +
+                    m_ssoEventLog.WriteEntry("[SSOAuthWinService.cpp:370]  " +
                         ta.ToString(), System.Diagnostics.EventLogEntryType.Error);
                 }
             }
             catch (Exception e)
             {
-                m_ssoEventLog.WriteEntry("[" + "SSOAuthWinService.cpp" + ":" + 375 + "]  " +
+                m_ssoEventLog.WriteEntry("[SSOAuthWinService.cpp:375]  " +
                     e.ToString(), System.Diagnostics.EventLogEntryType.Error);
             }
         }

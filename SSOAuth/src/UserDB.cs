@@ -150,7 +150,7 @@ namespace SSOAuth
             }
             catch (Exception ex)
             {
-                eventLog.WriteEntry("[" + "UserDB.cpp" + ":" + 115 + "]  " + ex.ToString(),
+                eventLog.WriteEntry("[UserDB.cpp:115]  " + ex.ToString(),
                     System.Diagnostics.EventLogEntryType.Error);
             }
 
@@ -202,7 +202,7 @@ namespace SSOAuth
                 }
                 catch (Exception ex)
                 {
-                    eventLog.WriteEntry("[" + "UserDB.cpp" + ":" + 164 + "]  " + ex.ToString(),
+                    eventLog.WriteEntry("[UserDB.cpp:164]  " + ex.ToString(),
                         System.Diagnostics.EventLogEntryType.Error);
                 }
 
@@ -239,7 +239,7 @@ namespace SSOAuth
                 }
             catch (ArgumentException e)
             {
-                eventLog.WriteEntry("[" + "UserDB.cpp" + ":" + 198 + "]  " + e.ToString(),
+                eventLog.WriteEntry("[UserDB.cpp:198]  " + e.ToString(),
                     System.Diagnostics.EventLogEntryType.Error);
             }
             mutexArray.ReleaseMutex();
@@ -261,7 +261,7 @@ namespace SSOAuth
             }
             catch (Exception ex)
             {
-                eventLog.WriteEntry("[" + "UserDB.cpp" + ":" + 324 + "]  " + ex.ToString(),
+                eventLog.WriteEntry("[UserDB.cpp:324]  " + ex.ToString(),
                     System.Diagnostics.EventLogEntryType.Error);
             
             }
@@ -306,7 +306,7 @@ namespace SSOAuth
             }
             catch (ArgumentException ex)
             {
-                eventLog.WriteEntry("[" + "UserDB.cpp" + ":" + 450 + "]  " + ex.ToString(),
+                eventLog.WriteEntry("[UserDB.cpp:450]  " + ex.ToString(),
                     System.Diagnostics.EventLogEntryType.Error);
             }
             finally
@@ -335,7 +335,7 @@ namespace SSOAuth
             }
             catch (Exception e)
             {
-                eventLog.WriteEntry("[" + "UserDB.cpp" + ":" + 480 + "]  " + e.ToString(),
+                eventLog.WriteEntry("[UserDB.cpp:480]  " + e.ToString(),
                     System.Diagnostics.EventLogEntryType.Error);
             }
             mutexArray.ReleaseMutex();
@@ -376,7 +376,7 @@ namespace SSOAuth
             }
             catch (Exception e)
             {
-                eventLog.WriteEntry("[" + "UserDB.cpp" + ":" + 520 + "]  " + e.ToString(),
+                eventLog.WriteEntry("[UserDB.cpp:520]  " + e.ToString(),
                     System.Diagnostics.EventLogEntryType.Error);
             }
             mutexArray.ReleaseMutex();
@@ -404,7 +404,7 @@ namespace SSOAuth
             }
             catch (Exception e)
             {
-                eventLog.WriteEntry("[" + "UserDB.cpp" + ":" + 550 + "]  " + e.ToString(),
+                eventLog.WriteEntry("[UserDB.cpp:550]  " + e.ToString(),
                     System.Diagnostics.EventLogEntryType.Error);
             }
             finally
@@ -432,7 +432,7 @@ namespace SSOAuth
             }
             catch (Exception e)
             {
-                eventLog.WriteEntry("[" + "UserDB.cpp" + ":" + 580 + "]  " + e.ToString(),
+                eventLog.WriteEntry("[UserDB.cpp:580]  " + e.ToString(),
                     System.Diagnostics.EventLogEntryType.Error);
             }
             mutexArray.ReleaseMutex();
